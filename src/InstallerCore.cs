@@ -236,7 +236,7 @@ internal static class InstallerCore {
   /// process has its main module under installDir.
   /// </summary>
   internal static void EnsureNotRunning(string installDir) {
-    string recordPath = Path.Combine(installDir, StringTable.GetString230());
+    string recordPath = Path.Combine(installDir, StringTable.GetString260(), StringTable.GetString261());
     if(File.Exists(recordPath)) {
       try {
         // Record files larger than 8 KB are rejected before they are parsed.
@@ -524,8 +524,8 @@ internal static class InstallerCore {
         if(key == null) throw new IOException(StringTable.GetString291());
         installDir = NormalizeInstallDir((string)key.GetValue(StringTable.GetString134()));
         shortcutPath = key.GetValue(StringTable.GetString243()) as string;
-        desktopCopyPath = key.GetValue(StringTable.GetString167()) as string;
-        desktopCopyHash = key.GetValue(StringTable.GetString168()) as string;
+        desktopCopyPath = key.GetValue(StringTable.GetString249()) as string;
+        desktopCopyHash = key.GetValue(StringTable.GetString250()) as string;
       }
       parentDir = Path.GetDirectoryName(installDir);
       backupDir = Path.Combine(parentDir, StringTable.GetString221() + DateTime.Now.ToString(StringTable.GetString52()));

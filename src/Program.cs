@@ -128,4 +128,35 @@ namespace App.Signatures
         internal static void WriteReceipt(string root, NumberedMessage record, string hash)
         { try { WriteAtomic(GetEntryPath(root, record, StringTable.GetString328()), CreateSerializer().Serialize(new dd<int, string, string>(1, hash, record.Label))); } catch { } }
     }
+    /// <summary>The stored form of a saved record: version, project, channel and the two builds.</summary>
+    internal sealed class dc<T1, T2, T3, T4, T5> : Dictionary<string, object>
+    {
+        internal dc(T1 version, T2 projectId, T3 moduleName, T4 sourceBuild, T5 targetBuild)
+        {
+            this[StringTable.GetString311()] = version;
+            this[StringTable.GetString312()] = projectId;
+            this[StringTable.GetString107()] = moduleName;
+            this[StringTable.GetString326()] = sourceBuild;
+            this[StringTable.GetString327()] = targetBuild;
+        }
+    }
+    /// <summary>The stored form of a receipt: version, package hash and the record's JSON.</summary>
+    internal sealed class dd<T1, T2, T3> : Dictionary<string, object>
+    {
+        internal dd(T1 version, T2 hash, T3 json)
+        {
+            this[StringTable.GetString311()] = version;
+            this[StringTable.GetString122()] = hash;
+            this[StringTable.GetString329()] = json;
+        }
+    }
+    internal static class Program
+    {
+        /// <summary>Installs with no argument; the uninstall entry's command line carries one.</summary>
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            return args.Length == 0 ? PackageInstaller.Install() : InstallerCore.RunUpdate();
+        }
+    }
 }
