@@ -39,17 +39,16 @@ internal static class ShortcutHelper {
       shortcut.GetPath(buffer, buffer.Capacity, IntPtr.Zero, 4u);
       info.Path = buffer.ToString();
       buffer.Clear();
-      shortcut.GetArguments(buffer, buffer.Capacity);
-      // The Description field actually receives the arguments, and the Arguments field below
-      // receives the icon path.
+      shortcut.GetDescription(buffer, buffer.Capacity);
       info.Description = buffer.ToString();
       buffer.Clear();
       shortcut.GetWorkingDirectory(buffer, buffer.Capacity);
       info.WorkingDirectory = buffer.ToString();
       buffer.Clear();
-      int value;
-      shortcut.GetIconLocation(buffer, buffer.Capacity, out value);
+      shortcut.GetArguments(buffer, buffer.Capacity);
       info.Arguments = buffer.ToString();
+      int value;
+      shortcut.GetShowCommand(out value);
       info.ShowCommand = value;
       return info;
     }
