@@ -130,10 +130,7 @@ static HRESULT SetShowCommand(Link *self, int32_t value) {
     self->showCommand = value;
     return S_OK;
 }
-static HRESULT GetIconLocation(Link *self, WCHAR *path, int size, int32_t *index) {
-    *index = self->iconIndex;
-    return GetField(self, FieldIconPath, path, size);
-}
+static HRESULT GetIconLocation(Link *self, WCHAR *path, int size, int32_t *index) { return E_NOTIMPL; }
 static HRESULT SetIconLocation(Link *self, const WCHAR *path, int32_t index) {
     self->iconIndex = index;
     return SetField(self, FieldIconPath, path);
