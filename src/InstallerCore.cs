@@ -431,10 +431,11 @@ internal static class InstallerCore {
     configPath = Path.Combine(recordDir, StringTable.GetString273());
     RunScript(installDir, StringTable.GetString274() + configPath + StringTable.GetString82(), false);
     byte[] data = File.ReadAllBytes(configPath);
-    // The 128 KB cap is checked only after the bytes are read; the hash is taken from the file on
-    // disk rather than from this buffer.
+    // The 128 KB cap is checked only after the bytes are read; the hash is taken from this buffer,
+    // so it covers the content the summary is built from.
     if(data.Length > 131072) throw new IOException(StringTable.GetString275());
-    configHash = ElevationHelper.ComputeSha256(configPath);
+    using(SHA256 sha = SHA256.Create())
+      configHash = BitConverter.ToString(sha.ComputeHash(data)).Replace(StringTable.GetString70(), StringTable.GetString7());
     // A leading BOM is stripped, which JavaScriptSerializer would otherwise reject.
     Dictionary<string, object> config = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(data).TrimStart('\uFEFF'));
     StringBuilder summary = new StringBuilder();
