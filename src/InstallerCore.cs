@@ -87,10 +87,10 @@ internal static class InstallerCore {
         int win32Code = ex.HResult & 0xFFFF;
         if(attempt >= 20
           || (win32Code != 5 && win32Code != 32 && win32Code != 33) || !Directory.Exists(src) || Directory.Exists(dest)) {
-          Diagnostics2.Log(StringTable.GetString210() + src + StringTable.GetString211() + dest + StringTable.GetString212() + win32Code.ToString() + StringTable.GetString213() + Environment.CurrentDirectory);
+          Diagnostics.Log(StringTable.GetString210() + src + StringTable.GetString211() + dest + StringTable.GetString212() + win32Code.ToString() + StringTable.GetString213() + Environment.CurrentDirectory);
           throw;
         }
-        if(attempt == 0) Diagnostics2.Log(StringTable.GetString214() + win32Code.ToString());
+        if(attempt == 0) Diagnostics.Log(StringTable.GetString214() + win32Code.ToString());
         Thread.Sleep(100);
         // The containment and reparse checks are repeated before each retry, since the tree may
         // have changed while waiting.
@@ -147,7 +147,7 @@ internal static class InstallerCore {
           // With deleteSelfAfter the old tree is kept and only logged, leaving its removal to a
           // later step.
           if(deleteSelfAfter) {
-            Diagnostics2.Log(StringTable.GetString217() + tempDestDir);
+            Diagnostics.Log(StringTable.GetString217() + tempDestDir);
             return;
           }
           RemoveDirectoryTree(parentDir, tempDestDir);
@@ -290,7 +290,7 @@ internal static class InstallerCore {
   internal static string FindExistingInstall(string defaultDir, string shortcutPath) {
     using(RegistryKey key = Registry.CurrentUser.OpenSubKey(StringTable.GetString132())) {
       string registered = key == null ? null : key.GetValue(StringTable.GetString134()) as string;
-      if(!string.IsNullOrEmpty(registered)) Diagnostics2.Log(StringTable.GetString235() + registered);
+      if(!string.IsNullOrEmpty(registered)) Diagnostics.Log(StringTable.GetString235() + registered);
       if(!string.IsNullOrEmpty(registered) && Directory.Exists(registered)) return NormalizeInstallDir(registered);
     }
     if(File.Exists(shortcutPath)) {
@@ -556,7 +556,7 @@ internal static class InstallerCore {
       return 0;
     }
     catch(Exception ex) {
-      Diagnostics2.ShowError(ex, StringTable.GetString305());
+      Diagnostics.ShowError(ex, StringTable.GetString305());
       return 3;
     }
   }

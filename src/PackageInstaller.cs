@@ -62,7 +62,7 @@ namespace App.Signatures
             }
             catch (Exception ex)
             {
-                Diagnostics2.ShowError(ex, StringTable.GetString305());
+                Diagnostics.ShowError(ex, StringTable.GetString305());
                 return 3;
             }
         }

@@ -5,7 +5,7 @@ using App.Strings;
 
 namespace App.Signatures
 {
-    static class Diagnostics2
+    static class Diagnostics
     {
         internal static void Log(string message)
         {
