@@ -100,7 +100,7 @@ namespace App.Signatures
                 if (sourceBuild <= 0 || targetBuild <= sourceBuild || targetBuild > int.MaxValue) return;
                 NumberedMessage record = TryLoadRecord(root, projectId, moduleName, (int)targetBuild, excludedSignature);
                 if (record == null || IsCached(root, record)) return;
-                WriteAtomic(GetEntryPath(root, record, StringTable.GetString325()), CreateSerializer().Serialize(new dc<int, string, string, long, long>(1, projectId, moduleName, sourceBuild, targetBuild)));
+                WriteAtomic(GetEntryPath(root, record, StringTable.GetString325()), CreateSerializer().Serialize(new StoredRecord<int, string, string, long, long>(1, projectId, moduleName, sourceBuild, targetBuild)));
             }
             catch { }
         }
@@ -126,12 +126,12 @@ namespace App.Signatures
             return ParseRecord(ReadString(values, StringTable.GetString329(), MaxJsonBytes), projectId, moduleName, build, excludedSignature);
         }
         internal static void WriteReceipt(string root, NumberedMessage record, string hash)
-        { try { WriteAtomic(GetEntryPath(root, record, StringTable.GetString328()), CreateSerializer().Serialize(new dd<int, string, string>(1, hash, record.Label))); } catch { } }
+        { try { WriteAtomic(GetEntryPath(root, record, StringTable.GetString328()), CreateSerializer().Serialize(new StoredReceipt<int, string, string>(1, hash, record.Label))); } catch { } }
     }
     /// <summary>The stored form of a saved record: version, project, channel and the two builds.</summary>
-    internal sealed class dc<T1, T2, T3, T4, T5> : Dictionary<string, object>
+    internal sealed class StoredRecord<T1, T2, T3, T4, T5> : Dictionary<string, object>
     {
-        internal dc(T1 version, T2 projectId, T3 moduleName, T4 sourceBuild, T5 targetBuild)
+        internal StoredRecord(T1 version, T2 projectId, T3 moduleName, T4 sourceBuild, T5 targetBuild)
         {
             this[StringTable.GetString311()] = version;
             this[StringTable.GetString312()] = projectId;
@@ -141,9 +141,9 @@ namespace App.Signatures
         }
     }
     /// <summary>The stored form of a receipt: version, package hash and the record's JSON.</summary>
-    internal sealed class dd<T1, T2, T3> : Dictionary<string, object>
+    internal sealed class StoredReceipt<T1, T2, T3> : Dictionary<string, object>
     {
-        internal dd(T1 version, T2 hash, T3 json)
+        internal StoredReceipt(T1 version, T2 hash, T3 json)
         {
             this[StringTable.GetString311()] = version;
             this[StringTable.GetString122()] = hash;

@@ -44,7 +44,7 @@ namespace App.Signatures.Tests
         [Fact]
         public void AReceiptMustCarryThePackageHashAndAReservedEntryCountsAsCached()
         {
-            string receipt = Fixture.Json(new dd<int, string, string>(1, Hash, Record(5, "first")));
+            string receipt = Fixture.Json(new StoredReceipt<int, string, string>(1, Hash, Record(5, "first")));
             NumberedMessage record = RecordCache.ParseVerifiedRecord(receipt, StringTable.GetString109(), StringTable.GetString115(), 5, "1.0", Hash);
             Assert.Throws<InvalidDataException>(() => RecordCache.ParseVerifiedRecord(receipt, StringTable.GetString109(), StringTable.GetString115(), 5, "1.0", new string('b', 64)));
 
