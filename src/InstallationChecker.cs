@@ -94,10 +94,5 @@ namespace App.Signatures
             if (manifest.Channel != StringTable.GetString115()) throw new InvalidDataException(StringTable.GetString137());
             return manifest;
         }
-
-        internal static string PassThrough(string value, string other)
-        {
-            return value;
-        }
     }
 }

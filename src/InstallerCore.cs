@@ -299,7 +299,7 @@ internal static class InstallerCore {
         return NormalizeInstallDir(Path.GetDirectoryName(target));
       throw new IOException(StringTable.GetString236());
     }
-    return InstallationChecker.PassThrough(SafeFileOps.ResolveExistingPath(defaultDir, true), shortcutPath);
+    return SafeFileOps.ResolveExistingPath(defaultDir, true);
   }
 
   /// <summary>
