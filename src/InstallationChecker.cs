@@ -30,7 +30,7 @@ namespace App.Signatures
 
         internal static bool IsValidInstallation(string directory)
         {
-            InstallerCore.DeleteDirectoryChecked(Path.GetDirectoryName(directory), directory);
+            InstallerCore.EnsureSafeChildDirectory(Path.GetDirectoryName(directory), directory);
             foreach (var specialFolder in new[]
                      {
                          Environment.SpecialFolder.UserProfile,

@@ -34,10 +34,10 @@ internal static class InstallerCore {
   }
 
   /// <summary>
-  /// Despite the name this deletes nothing: it throws unless dir is a direct child of parentDir,
+  /// Throws unless dir is a direct child of parentDir, then
   /// checks the ancestors, and when dir exists rejects any reparse point anywhere inside it.
   /// </summary>
-  internal static void DeleteDirectoryChecked(string parentDir, string dir) {
+  internal static void EnsureSafeChildDirectory(string parentDir, string dir) {
     // Full paths with the trailing separator trimmed, so "C:\a\" and "C:\a" compare equal against
     // GetDirectoryName.
     parentDir = Path.GetFullPath(parentDir).TrimEnd(Path.DirectorySeparatorChar);
@@ -66,7 +66,7 @@ internal static class InstallerCore {
   /// </summary>
   internal static void RemoveDirectoryTree(string parentDir, string dir) {
     using(new SafeFileOps.PathHandleLock(parentDir)) {
-      DeleteDirectoryChecked(parentDir, dir);
+      EnsureSafeChildDirectory(parentDir, dir);
       Directory.Delete(dir, true);
     }
   }
@@ -94,8 +94,8 @@ internal static class InstallerCore {
         Thread.Sleep(100);
         // The containment and reparse checks are repeated before each retry, since the tree may
         // have changed while waiting.
-        DeleteDirectoryChecked(Path.GetDirectoryName(src), src);
-        DeleteDirectoryChecked(Path.GetDirectoryName(dest), dest);
+        EnsureSafeChildDirectory(Path.GetDirectoryName(src), src);
+        EnsureSafeChildDirectory(Path.GetDirectoryName(dest), dest);
       }
     }
   }
@@ -110,8 +110,8 @@ internal static class InstallerCore {
       // Process checks run both before the copy and again just before the moves, because the copy
       // can take long enough for something to start.
       RunningProcessGuard.EnsureNoRunningProcess();
-      DeleteDirectoryChecked(parentDir, destDir);
-      DeleteDirectoryChecked(parentDir, tempPath);
+      EnsureSafeChildDirectory(parentDir, destDir);
+      EnsureSafeChildDirectory(parentDir, tempPath);
       EnsureNotRunning(destDir);
       // The GUID is formatted and cut to 12 characters so the sibling name stays short but
       // unlikely to collide.
@@ -173,7 +173,7 @@ internal static class InstallerCore {
     string snapPath = File.ReadAllText(pointerPath).Trim();
     // The path read from the pointer must be a direct child of parentDir; anything else throws
     // here.
-    DeleteDirectoryChecked(parentDir, snapPath);
+    EnsureSafeChildDirectory(parentDir, snapPath);
     if(!Path.GetFileName(snapPath).StartsWith(StringTable.GetString221(), StringComparison.Ordinal) || !Directory.Exists(snapPath))
       return;
     if(MessageBox.Show(StringTable.GetString222() + snapPath + StringTable.GetString223(), StringTable.GetString224(), MessageBoxButtons.YesNo) == DialogResult.Yes)
@@ -185,8 +185,8 @@ internal static class InstallerCore {
   /// source are copied.
   /// </summary>
   internal static void CopySharedDirectories(string sourceDir, string destDir) {
-    DeleteDirectoryChecked(Path.GetDirectoryName(sourceDir), sourceDir);
-    DeleteDirectoryChecked(Path.GetDirectoryName(destDir), destDir);
+    EnsureSafeChildDirectory(Path.GetDirectoryName(sourceDir), sourceDir);
+    EnsureSafeChildDirectory(Path.GetDirectoryName(destDir), destDir);
     foreach(string name in SharedDirectories) {
       string subDir = Path.Combine(sourceDir, name);
       if(Directory.Exists(subDir)) CopyDirectoryWithAcl(subDir, Path.Combine(destDir, name));
@@ -308,7 +308,7 @@ internal static class InstallerCore {
   /// </summary>
   private static string NormalizeInstallDir(string installDir) {
     installDir = SafeFileOps.ResolveExistingPath(installDir, false);
-    DeleteDirectoryChecked(Path.GetDirectoryName(installDir), installDir);
+    EnsureSafeChildDirectory(Path.GetDirectoryName(installDir), installDir);
     InstallationChecker.LoadManifest(installDir);
     return installDir;
   }
@@ -492,8 +492,8 @@ internal static class InstallerCore {
   internal static void CleanupAfterUpdate(string installDir, string shortcutPath, string desktopCopyPath, string desktopCopyHash, string backupDir) {
     string parentDir = Path.GetDirectoryName(installDir);
     EnsureNotRunning(installDir);
-    DeleteDirectoryChecked(parentDir, installDir);
-    DeleteDirectoryChecked(parentDir, backupDir);
+    EnsureSafeChildDirectory(parentDir, installDir);
+    EnsureSafeChildDirectory(parentDir, backupDir);
     CopySharedDirectories(installDir, backupDir);
     File.WriteAllText(Path.Combine(parentDir, StringTable.GetString218()), backupDir);
     RemoveDirectoryTree(parentDir, installDir);
@@ -531,7 +531,7 @@ internal static class InstallerCore {
       parentDir = Path.GetDirectoryName(installDir);
       backupDir = Path.Combine(parentDir, StringTable.GetString221() + DateTime.Now.ToString(StringTable.GetString52()));
       EnsureNotRunning(installDir);
-      DeleteDirectoryChecked(parentDir, installDir);
+      EnsureSafeChildDirectory(parentDir, installDir);
       summary = ReadConfigSummary(installDir, out configPath, out configHash);
       if(MessageBox.Show(StringTable.GetString292() + summary + StringTable.GetString293() + backupDir + StringTable.GetString294(), StringTable.GetString295(), MessageBoxButtons.YesNo) != DialogResult.Yes)
         return 2;
@@ -539,8 +539,8 @@ internal static class InstallerCore {
       // confirmation dialog is open.
       using(new SafeFileOps.PathHandleLock(parentDir)) {
         EnsureNotRunning(installDir);
-        DeleteDirectoryChecked(parentDir, installDir);
-        DeleteDirectoryChecked(parentDir, backupDir);
+        EnsureSafeChildDirectory(parentDir, installDir);
+        EnsureSafeChildDirectory(parentDir, backupDir);
         RunScript(installDir, StringTable.GetString296() + configPath + StringTable.GetString297() + configHash + StringTable.GetString298() + Path.Combine(installDir, StringTable.GetString268()) + StringTable.GetString82(), true);
         CleanupAfterUpdate(installDir, shortcutPath, desktopCopyPath, desktopCopyHash, backupDir);
         MessageBox.Show(StringTable.GetString299() + summary + StringTable.GetString300() + backupDir + StringTable.GetString301(), StringTable.GetString302());

@@ -89,8 +89,8 @@ namespace App.Signatures.Tests
             Directory.CreateDirectory(Path.Combine(child, "inner"));
             Directory.CreateDirectory(linked);
             Process.Start("ln", "-s " + parent + " " + Path.Combine(linked, "link")).WaitForExit();
-            Assert.Throws<IOException>(() => InstallerCore.DeleteDirectoryChecked(parent, Path.Combine(child, "inner")));
-            Assert.Throws<IOException>(() => InstallerCore.DeleteDirectoryChecked(parent, linked));
+            Assert.Throws<IOException>(() => InstallerCore.EnsureSafeChildDirectory(parent, Path.Combine(child, "inner")));
+            Assert.Throws<IOException>(() => InstallerCore.EnsureSafeChildDirectory(parent, linked));
 
             InstallerCore.RemoveDirectoryTree(parent, child);
             Assert.False(Directory.Exists(child));
