@@ -4,13 +4,13 @@ using App.Strings;
 namespace App.Signatures {
 
 internal sealed class NumberedMessage {
-  internal string Header;
-  internal string Title;
-  internal string Notice;
-  internal string Detail;
+  internal string ProjectId;
+  internal string Channel;
+  internal string Version;
+  internal string Caption;
   internal string Footer;
-  internal string Label;
-  internal int Level;
+  internal string Json;
+  internal int Build;
   internal string[] Items;
 
   /// <summary>

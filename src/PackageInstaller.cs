@@ -54,7 +54,7 @@ namespace App.Signatures
                 NumberedMessage notice = RecordCache.TryLoadRecord(destDir, manifest.Product, manifest.Channel, (int)manifest.Sequence, manifest.Version);
                 if (RecordCache.VerifyStored(destDir, notice) && RecordCache.ProbeWritable(destDir, notice) && RecordCache.ReserveEntry(destDir, notice))
                 {
-                    MessageBox.Show(notice.Text, notice.Detail);
+                    MessageBox.Show(notice.Text, notice.Caption);
                     RecordCache.WriteReceipt(destDir, notice, packageHash);
                 }
                 ElevationHelper.Relaunch(destDir, shortcutPath);

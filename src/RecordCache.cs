@@ -25,36 +25,36 @@ namespace App.Signatures
                 throw new InvalidDataException();
             return text;
         }
-        internal static NumberedMessage ParseRecord(string json, string projectId, string moduleName, int build, string excludedSignature)
+        internal static NumberedMessage ParseRecord(string json, string projectId, string channel, int build, string version)
         {
             if (json == null || Encoding.UTF8.GetByteCount(json) > MaxJsonBytes) throw new InvalidDataException();
             Dictionary<string, object> values = CreateSerializer().Deserialize<Dictionary<string, object>>(json.TrimStart('\uFEFF'));
-            if (values == null || Convert.ToInt32(values[StringTable.GetString311()]) != 1 || ReadString(values, StringTable.GetString312(), 80) != projectId || ReadString(values, StringTable.GetString107(), 30) != moduleName || Convert.ToInt32(values[StringTable.GetString104()]) != build || build <= 0 || ReadString(values, StringTable.GetString106(), 30) != excludedSignature)
+            if (values == null || Convert.ToInt32(values[StringTable.GetString311()]) != 1 || ReadString(values, StringTable.GetString312(), 80) != projectId || ReadString(values, StringTable.GetString107(), 30) != channel || Convert.ToInt32(values[StringTable.GetString104()]) != build || build <= 0 || ReadString(values, StringTable.GetString106(), 30) != version)
                 throw new InvalidDataException();
             ArrayList fileList = values[StringTable.GetString276()] as ArrayList;
             if (fileList == null || fileList.Count < 1 || fileList.Count > 12) throw new InvalidDataException();
             string[] files = fileList.Cast<object>().Select(item => item as string).ToArray();
             if (files.Any(file => string.IsNullOrWhiteSpace(file) || file.Length > 1400 || file.Any(c => char.IsControl(c) && c != '\n' && c != '\r' && c != '\t')))
                 throw new InvalidDataException();
-            return new NumberedMessage { Header = projectId, Title = moduleName, Level = build, Notice = excludedSignature, Detail = ReadString(values, StringTable.GetString313(), 32), Footer = ReadString(values, StringTable.GetString314(), 800), Items = files, Label = json };
+            return new NumberedMessage { ProjectId = projectId, Channel = channel, Build = build, Version = version, Caption = ReadString(values, StringTable.GetString313(), 32), Footer = ReadString(values, StringTable.GetString314(), 800), Items = files, Json = json };
         }
         private static string ReadSmallFile(string path)
         {
             if (!File.Exists(path) || new FileInfo(path).Length > MaxJsonBytes) throw new InvalidDataException();
             return File.ReadAllText(path, Encoding.UTF8);
         }
-        internal static NumberedMessage TryLoadRecord(string directory, string projectId, string moduleName, int build, string excludedSignature)
-        { try { return ParseRecord(ReadSmallFile(Path.Combine(directory, StringTable.GetString315())), projectId, moduleName, build, excludedSignature); } catch { return null; } }
-        private static string BuildKey(string kind, string action, int build)
+        internal static NumberedMessage TryLoadRecord(string directory, string projectId, string channel, int build, string version)
+        { try { return ParseRecord(ReadSmallFile(Path.Combine(directory, StringTable.GetString315())), projectId, channel, build, version); } catch { return null; } }
+        private static string BuildKey(string projectId, string channel, int build)
         {
-            if (kind != StringTable.GetString316() && kind != StringTable.GetString109()) throw new InvalidDataException();
-            if ((action != StringTable.GetString115() && action != StringTable.GetString108()) || build <= 0) throw new InvalidDataException();
-            return (kind == StringTable.GetString316() ? StringTable.GetString318() : StringTable.GetString317()) + StringTable.GetString70() + action + StringTable.GetString70() + build.ToString();
+            if (projectId != StringTable.GetString316() && projectId != StringTable.GetString109()) throw new InvalidDataException();
+            if ((channel != StringTable.GetString115() && channel != StringTable.GetString108()) || build <= 0) throw new InvalidDataException();
+            return (projectId == StringTable.GetString316() ? StringTable.GetString318() : StringTable.GetString317()) + StringTable.GetString70() + channel + StringTable.GetString70() + build.ToString();
         }
         private static string GetLockDirectory(string root)
         { return Path.Combine(root, StringTable.GetString260(), StringTable.GetString319()); }
         private static string GetEntryPath(string root, NumberedMessage record, string suffix)
-        { return Path.Combine(GetLockDirectory(root), BuildKey(record.Header, record.Title, record.Level) + suffix); }
+        { return Path.Combine(GetLockDirectory(root), BuildKey(record.ProjectId, record.Channel, record.Build) + suffix); }
         private static void EnsureNoReparsePoints(string path)
         {
             for (DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(Path.GetFullPath(path))); dir != null; dir = dir.Parent)
@@ -78,7 +78,7 @@ namespace App.Signatures
         {
             string lockPath = GetEntryPath(root, record, StringTable.GetString322());
             lock (ReservedEntries) if (ReservedEntries.Contains(lockPath)) return true;
-            try { return File.ReadAllText(lockPath) == BuildKey(record.Header, record.Title, record.Level); } catch { return false; }
+            try { return File.ReadAllText(lockPath) == BuildKey(record.ProjectId, record.Channel, record.Build); } catch { return false; }
         }
         internal static bool ProbeWritable(string root, NumberedMessage record)
         {
@@ -90,17 +90,17 @@ namespace App.Signatures
         {
             string lockPath = GetEntryPath(root, record, StringTable.GetString322());
             lock (ReservedEntries) ReservedEntries.Add(lockPath);
-            try { WriteAtomic(lockPath, BuildKey(record.Header, record.Title, record.Level)); return true; }
+            try { WriteAtomic(lockPath, BuildKey(record.ProjectId, record.Channel, record.Build)); return true; }
             catch { return false; }
         }
-        internal static void SaveRecord(string root, string projectId, string moduleName, long sourceBuild, long targetBuild, string excludedSignature)
+        internal static void SaveRecord(string root, string projectId, string channel, long sourceBuild, long targetBuild, string version)
         {
             try
             {
                 if (sourceBuild <= 0 || targetBuild <= sourceBuild || targetBuild > int.MaxValue) return;
-                NumberedMessage record = TryLoadRecord(root, projectId, moduleName, (int)targetBuild, excludedSignature);
+                NumberedMessage record = TryLoadRecord(root, projectId, channel, (int)targetBuild, version);
                 if (record == null || IsCached(root, record)) return;
-                WriteAtomic(GetEntryPath(root, record, StringTable.GetString325()), CreateSerializer().Serialize(new StoredRecord<int, string, string, long, long>(1, projectId, moduleName, sourceBuild, targetBuild)));
+                WriteAtomic(GetEntryPath(root, record, StringTable.GetString325()), CreateSerializer().Serialize(new StoredRecord<int, string, string, long, long>(1, projectId, channel, sourceBuild, targetBuild)));
             }
             catch { }
         }
@@ -110,32 +110,32 @@ namespace App.Signatures
             try
             {
                 Dictionary<string, object> values = CreateSerializer().Deserialize<Dictionary<string, object>>(ReadSmallFile(GetEntryPath(root, record, StringTable.GetString325())));
-                return Convert.ToInt32(values[StringTable.GetString311()]) == 1 && Convert.ToString(values[StringTable.GetString312()]) == record.Header && Convert.ToString(values[StringTable.GetString107()]) == record.Title &&
-                    Convert.ToInt64(values[StringTable.GetString326()]) > 0 && Convert.ToInt64(values[StringTable.GetString326()]) < record.Level && Convert.ToInt64(values[StringTable.GetString327()]) == record.Level;
+                return Convert.ToInt32(values[StringTable.GetString311()]) == 1 && Convert.ToString(values[StringTable.GetString312()]) == record.ProjectId && Convert.ToString(values[StringTable.GetString107()]) == record.Channel &&
+                    Convert.ToInt64(values[StringTable.GetString326()]) > 0 && Convert.ToInt64(values[StringTable.GetString326()]) < record.Build && Convert.ToInt64(values[StringTable.GetString327()]) == record.Build;
             }
             catch { return false; }
         }
-        internal static NumberedMessage LoadRecord(string root, string projectId, string moduleName, int build, string excludedSignature, string expectedHash)
-        { try { return ParseVerifiedRecord(ReadSmallFile(Path.Combine(GetLockDirectory(root), BuildKey(projectId, moduleName, build) + StringTable.GetString328())), projectId, moduleName, build, excludedSignature, expectedHash); } catch { return null; } }
-        internal static NumberedMessage ParseVerifiedRecord(string json, string projectId, string moduleName, int build, string excludedSignature, string expectedHash)
+        internal static NumberedMessage LoadRecord(string root, string projectId, string channel, int build, string version, string expectedHash)
+        { try { return ParseVerifiedRecord(ReadSmallFile(Path.Combine(GetLockDirectory(root), BuildKey(projectId, channel, build) + StringTable.GetString328())), projectId, channel, build, version, expectedHash); } catch { return null; } }
+        internal static NumberedMessage ParseVerifiedRecord(string json, string projectId, string channel, int build, string version, string expectedHash)
         {
             if (json == null || Encoding.UTF8.GetByteCount(json) > MaxJsonBytes) throw new InvalidDataException();
             Dictionary<string, object> values = CreateSerializer().Deserialize<Dictionary<string, object>>(json.TrimStart('\uFEFF'));
             if (Convert.ToInt32(values[StringTable.GetString311()]) != 1 || !string.Equals(ReadString(values, StringTable.GetString122(), 64), expectedHash, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException();
-            return ParseRecord(ReadString(values, StringTable.GetString329(), MaxJsonBytes), projectId, moduleName, build, excludedSignature);
+            return ParseRecord(ReadString(values, StringTable.GetString329(), MaxJsonBytes), projectId, channel, build, version);
         }
         internal static void WriteReceipt(string root, NumberedMessage record, string hash)
-        { try { WriteAtomic(GetEntryPath(root, record, StringTable.GetString328()), CreateSerializer().Serialize(new StoredReceipt<int, string, string>(1, hash, record.Label))); } catch { } }
+        { try { WriteAtomic(GetEntryPath(root, record, StringTable.GetString328()), CreateSerializer().Serialize(new StoredReceipt<int, string, string>(1, hash, record.Json))); } catch { } }
     }
     /// <summary>The stored form of a saved record: version, project, channel and the two builds.</summary>
     internal sealed class StoredRecord<T1, T2, T3, T4, T5> : Dictionary<string, object>
     {
-        internal StoredRecord(T1 version, T2 projectId, T3 moduleName, T4 sourceBuild, T5 targetBuild)
+        internal StoredRecord(T1 version, T2 projectId, T3 channel, T4 sourceBuild, T5 targetBuild)
         {
             this[StringTable.GetString311()] = version;
             this[StringTable.GetString312()] = projectId;
-            this[StringTable.GetString107()] = moduleName;
+            this[StringTable.GetString107()] = channel;
             this[StringTable.GetString326()] = sourceBuild;
             this[StringTable.GetString327()] = targetBuild;
         }
