@@ -34,8 +34,8 @@ internal static class InstallerCore {
   }
 
   /// <summary>
-  /// Throws unless dir is a direct child of parentDir, then
-  /// checks the ancestors, and when dir exists rejects any reparse point anywhere inside it.
+  /// Throws unless dir is a direct child of parentDir, then checks the ancestors, and when dir
+  /// exists rejects any reparse point anywhere inside it.
   /// </summary>
   internal static void EnsureSafeChildDirectory(string parentDir, string dir) {
     // Full paths with the trailing separator trimmed, so "C:\a\" and "C:\a" compare equal against
